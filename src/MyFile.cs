@@ -12,13 +12,13 @@ public class HTTPRequest
 
             // The first Set-Cookie header received is kept and sent back on every later request
             // made by this process.
-            if(cookie != null)
+            if(!string.IsNullOrEmpty(cookie))
             {
                 webr.Headers.Add("Cookie: "+cookie);
             }
 
 			System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)webr.GetResponse();
-            if(cookie == null)
+            if(string.IsNullOrEmpty(cookie))
             {
                 cookie = resp.GetResponseHeader("Set-Cookie");
             }

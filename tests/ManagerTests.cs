@@ -8,11 +8,11 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Each test starts as a first launch: no manager, no rules, no saved PlayerPrefs, and no server in reach.
-public class ManagerTests : IDisposable
+public abstract class FirstLaunch : IDisposable
 {
     protected readonly StringWriter log = new StringWriter();
 
-    public ManagerTests()
+    protected FirstLaunch()
     {
         InterstialManager.Instance = null;
         typeof(InterstialManager).GetField("conditionsList", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
@@ -31,7 +31,10 @@ public class ManagerTests : IDisposable
     {
         return new GameObject().AddComponent<InterstialManager>();
     }
+}
 
+public class ManagerTests : FirstLaunch
+{
     [Fact]
     public void StartKeepsFirstInstanceAndMeasuresTimeSinceLastSession()
     {
