@@ -48,7 +48,7 @@ namespace UnityEngine
     public static class PlayerPrefs
     {
         // One key=value a line in a text file beside the built program, so values last from one launch to the next.
-        public static readonly string FilePath = Path.Combine(AppContext.BaseDirectory, "PlayerPrefs.txt");
+        static readonly string FilePath = Path.Combine(AppContext.BaseDirectory, "PlayerPrefs.txt");
 
         static Dictionary<string, string> Read()
         {

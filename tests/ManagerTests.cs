@@ -17,7 +17,7 @@ public abstract class FirstLaunch : IDisposable
         InterstialManager.Instance = null;
         typeof(InterstialManager).GetField("conditionsList", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
         InterstialManager.FLOOD_PROTECTION = 30;
-        File.Delete(PlayerPrefs.FilePath);
+        File.Delete(Path.Combine(AppContext.BaseDirectory, "PlayerPrefs.txt"));
         WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
         Console.SetOut(log);
     }
