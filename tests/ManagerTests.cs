@@ -8,7 +8,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Each test starts as a first launch: no manager, no rules, no saved PlayerPrefs, and no server in reach.
-public abstract class FirstLaunch : IDisposable
+public abstract class FirstLaunch
 {
     protected readonly StringWriter log = new StringWriter();
 
@@ -20,11 +20,6 @@ public abstract class FirstLaunch : IDisposable
         File.Delete(Path.Combine(AppContext.BaseDirectory, "PlayerPrefs.txt"));
         WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
         Console.SetOut(log);
-    }
-
-    public void Dispose()
-    {
-        Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
     }
 
     protected static InterstialManager Start()
