@@ -17,12 +17,12 @@ public class HTTPRequest
                 webr.Headers.Add("Cookie: "+cookie);
             }
 
-			System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)webr.GetResponse();
+			using System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)webr.GetResponse();
             if(string.IsNullOrEmpty(cookie))
             {
                 cookie = resp.GetResponseHeader("Set-Cookie");
             }
-			System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
+			using System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
 			string res = sr.ReadToEnd();
 			sr.Close();
 			resp.Close();
