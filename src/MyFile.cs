@@ -114,8 +114,8 @@ public class InterstialManager : MonoBehaviour{
 			
 			InterstitialCondition new_ic = new InterstitialCondition();
 			new_ic.id = int.Parse(fields[0]);
-			new_ic.platform = (Platform)(int)System.Enum.Parse(typeof(Platform),fields[1]);
-			new_ic.key_point = (KeyPoint)(int)System.Enum.Parse(typeof(KeyPoint), fields[2]);
+			new_ic.platform = (Platform)System.Enum.Parse(typeof(Platform),fields[1]);
+			new_ic.key_point = (KeyPoint)System.Enum.Parse(typeof(KeyPoint), fields[2]);
 			// An empty field leaves the bound open: minimums default to 0 and maximums to 10000000
 			// minutes, which is roughly 19 years.
 			if(fields[3] == string.Empty)
@@ -381,7 +381,7 @@ public class InterstialManager : MonoBehaviour{
     	string r = string.Empty;
 		// The bundled file is the fallback. A non-empty server reply replaces it, and an empty or
 		// failed reply keeps it.
-		TextAsset txtAsset=(TextAsset)Resources.Load("interstitials") as TextAsset;
+		TextAsset txtAsset=Resources.Load("interstitials") as TextAsset;
 		if(txtAsset != null)
 		{
 			r = txtAsset.text;
