@@ -310,11 +310,9 @@ public class InterstialManager : MonoBehaviour{
     }
     
     public static bool showInterstitial(KeyPoint keyp){
-	    System.TimeSpan session_ts = System.DateTime.Now - session_start_time;
-		int timeSinceSessionStart = (int)session_ts.TotalMinutes;
+		int timeSinceSessionStart = (int)(System.DateTime.Now - session_start_time).TotalMinutes;
 		
-		System.TimeSpan install_ts = System.DateTime.Now - install_start_time;
-		int timeSinceFirstInstall = (int)install_ts.TotalMinutes;
+		int timeSinceFirstInstall = (int)(System.DateTime.Now - install_start_time).TotalMinutes;
 		
     	// Elapsed times are measured before this check, but nothing is recorded until a rule shows
     	// an ad.
